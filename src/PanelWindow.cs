@@ -194,7 +194,7 @@ internal class PanelWindow : Form {
  /// </summary>
  bool Accept(string envelope) {
   string json = Verify(envelope);
-  dynamic data = new JavaScriptSerializer { MaxJsonLength = 4000000 }.Deserialize<object>(json);
+  dynamic data = new JavaScriptSerializer { MaxJsonLength = 4000000 }.DeserializeObject(json);
   DateTimeOffset finished = DateTimeOffset.Parse((string)data["finishedAt"]);
   int number = (int)data["setNumber"];
   // A feed is refused if its set number is lower, if it finished earlier than the stored one, or
@@ -235,7 +235,7 @@ internal class PanelWindow : Form {
   if (busy || IsDisposed) return;
   busy = true;
   try {
-   string envelope = await http.GetStringAsync("https://feed.example/live.signed.txt");
+   string envelope = await http.GetStringAsync(Program.Feed);
    if (IsDisposed) return;
    if (!Accept(envelope)) throw new InvalidDataException("Eski paket");
    // The envelope is written to a unique temp file and then replaces the cache in one step, so a
