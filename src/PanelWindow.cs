@@ -103,7 +103,7 @@ internal class PanelWindow : Form {
  /// It then clamps the window inside the area and clips it to rounded corners.
  /// </summary>
  void Fit(bool small) {
-  Rectangle area = Screen.FromControl(this).WorkingArea;
+  Rectangle area = Screen.FromRectangle(Bounds).WorkingArea;
   int w = Math.Min(small ? 396 : 850, area.Width), h = Math.Min(small ? 620 : 790, area.Height);
   int x = IsHandleCreated ? Right - w : area.Right - w - 24;
   Bounds = new Rectangle(Math.Max(area.Left, Math.Min(x, area.Right - w)),
