@@ -109,8 +109,8 @@ internal class PanelWindow : Form {
    Math.Max(area.Top, Math.Min(IsHandleCreated ? Top : area.Top + 30, area.Bottom - h)), w, h);
   // Region.FromHrgn copies the GDI region, so the handle is deleted right away, even if that copy
   // throws.
-  IntPtr radius = CreateRoundRectRgn(0, 0, w + 1, h + 1, 30, 30);
-  try { Region = Region.FromHrgn(radius); } finally { DeleteObject(radius); }
+  IntPtr region = CreateRoundRectRgn(0, 0, w + 1, h + 1, 30, 30);
+  try { Region = Region.FromHrgn(region); } finally { DeleteObject(region); }
  }
 
  /// <summary>
@@ -124,37 +124,37 @@ internal class PanelWindow : Form {
    CoreWebView2Environment.SetLoaderDllFolderPath(Program.Folder);
    CoreWebView2Environment env = await CoreWebView2Environment.CreateAsync(null, Path.Combine(Program.Folder, "Browser"));
    await view.EnsureCoreWebView2Async(env);
-   CoreWebView2 native = view.CoreWebView2;
-   native.Settings.AreDevToolsEnabled = false;
-   native.Settings.AreHostObjectsAllowed = false;
-   native.Settings.AreDefaultScriptDialogsEnabled = false;
-   native.Settings.AreBrowserAcceleratorKeysEnabled = false;
+   CoreWebView2 core = view.CoreWebView2;
+   core.Settings.AreDevToolsEnabled = false;
+   core.Settings.AreHostObjectsAllowed = false;
+   core.Settings.AreDefaultScriptDialogsEnabled = false;
+   core.Settings.AreBrowserAcceleratorKeysEnabled = false;
    // Permission requests are always denied, downloads are always cancelled, and new windows are
    // swallowed further down.
-   native.PermissionRequested += delegate(object o, CoreWebView2PermissionRequestedEventArgs a) { a.State = CoreWebView2PermissionState.Deny; };
-   native.DownloadStarting += delegate(object o, CoreWebView2DownloadStartingEventArgs a) { a.Cancel = true; };
+   core.PermissionRequested += delegate(object o, CoreWebView2PermissionRequestedEventArgs a) { a.State = CoreWebView2PermissionState.Deny; };
+   core.DownloadStarting += delegate(object o, CoreWebView2DownloadStartingEventArgs a) { a.Cancel = true; };
    // Every request passes through this filter. Only about:blank and default-port HTTPS images from
    // the two listed hosts go through, and everything else gets an empty 403 response.
-   native.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
-   native.WebResourceRequested += delegate(object o, CoreWebView2WebResourceRequestedEventArgs a) {
+   core.AddWebResourceRequestedFilter("*", CoreWebView2WebResourceContext.All);
+   core.WebResourceRequested += delegate(object o, CoreWebView2WebResourceRequestedEventArgs a) {
     Uri uri = new Uri(a.Request.Uri);
     if (uri.AbsoluteUri == "about:blank") return;
     if (a.ResourceContext == CoreWebView2WebResourceContext.Image && uri.Scheme == "https" && uri.IsDefaultPort &&
      (uri.Host == "ddragon.leagueoflegends.com" || uri.Host == "img.example")) return;
     a.Response = env.CreateWebResourceResponse(Stream.Null, 403, "Blocked", "");
    };
-   native.Settings.AreDefaultContextMenusEnabled = false;
-   native.Settings.IsZoomControlEnabled = false;
-   native.NewWindowRequested += delegate(object o, CoreWebView2NewWindowRequestedEventArgs a) { a.Handled = true; };
+   core.Settings.AreDefaultContextMenusEnabled = false;
+   core.Settings.IsZoomControlEnabled = false;
+   core.NewWindowRequested += delegate(object o, CoreWebView2NewWindowRequestedEventArgs a) { a.Handled = true; };
    // Only the first navigation is allowed, and only when it is about:blank or an inline
    // data:text/html page. Every later navigation is cancelled, so the page cannot leave the
    // embedded HTML.
    bool initial = true;
-   native.NavigationStarting += delegate(object o, CoreWebView2NavigationStartingEventArgs a) {
+   core.NavigationStarting += delegate(object o, CoreWebView2NavigationStartingEventArgs a) {
     if (!initial || (a.Uri != "about:blank" && !a.Uri.StartsWith("data:text/html"))) a.Cancel = true;
     initial = false;
    };
-   native.WebMessageReceived += Receive;
+   core.WebMessageReceived += Receive;
    // 0x4003 is MOD_CONTROL | MOD_ALT | MOD_NOREPEAT, which makes the hotkey Ctrl+Alt+T with id 1,
    // the id that WndProc checks.
    if (!test) hotkey = RegisterHotKey(Handle, 1, 0x4003, (uint)Keys.T);
