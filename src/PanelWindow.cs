@@ -200,8 +200,7 @@ internal class PanelWindow : Form {
   // if it finished more than 10 minutes ahead of UTC now. Equal values are accepted, so the same
   // feed can be accepted again.
   if (number < set || finished < stamp || finished > DateTimeOffset.UtcNow.AddMinutes(10)) return false;
-  object comps = data["comps"];
-  object[] rows = (object[])comps;
+  object[] rows = (object[])data["comps"];
   // The feed must have 1 to 300 comps and exactly 40 catalog assets.
   if (rows.Length == 0 || rows.Length > 300 || data["catalog"]["assets"].Count != 40) throw new InvalidDataException();
   HashSet<string> observed = new HashSet<string>();
@@ -341,15 +340,13 @@ internal class PanelWindow : Form {
   const string finderSelect = "(()=>{const first=$('best').firstChild;const title=first.querySelector('strong').textContent;first.click();$('clearPicks').click();return $('picker').hidden && !picks.length && title.endsWith(team.title)})()";
   string selected = await view.ExecuteScriptAsync(finderSelect);
   if (selected != "true") throw new Exception("Finder selection failed");
-  string matchScript = "document.querySelector('#lookup').click();document.querySelectorAll('.match').length>0";
-  string lookup = await view.ExecuteScriptAsync(matchScript);
+  string lookup = await view.ExecuteScriptAsync("document.querySelector('#lookup').click();document.querySelectorAll('.match').length>0");
   if (lookup != "true") throw new Exception("Augment list failed");
   await view.ExecuteScriptAsync("document.querySelector('#compact').click()");
   await Task.Delay(650);
   using (FileStream preview = File.Create("dist/guide.png"))
    await view.CoreWebView2.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, preview);
-  const string backScript = "document.querySelector('#compact').click();document.querySelector('#back').click()";
-  await view.ExecuteScriptAsync(backScript);
+  await view.ExecuteScriptAsync("document.querySelector('#compact').click();document.querySelector('#back').click()");
   await Task.Delay(1400);
   // Copy messages from the page must have reached at least the number of verified codes, and the
   // feed must contain at least one code.
